@@ -236,7 +236,7 @@ namespace TranslationChat
             {
                 try
                 {
-                    Process.Start(e.Uri);
+                    Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
@@ -765,8 +765,8 @@ namespace TranslationChat
         {
             if (Win32.GetWindowRect(handle, out Win32.NativeRectangle lpRect))
             {
-                int cx = (lpRect.Right - lpRect.Left)/2;
-                int cy = (lpRect.Bottom - lpRect.Top) / 2;
+                int cx = lpRect.Left + (lpRect.Right - lpRect.Left)/2;
+                int cy = lpRect.Top + (lpRect.Bottom - lpRect.Top) / 2;
                 WriteLog(LOG_LEVEL.DEBUG, $"center: ({cx}, {cy})");
                 IntPtr handleMonitor = Win32.MonitorFromPoint(new Win32.NativePoint{x=cx, y=cy}, 2);
                 if (handleMonitor != IntPtr.Zero)
