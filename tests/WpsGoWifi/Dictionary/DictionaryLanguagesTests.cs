@@ -1,0 +1,34 @@
+using System.Linq;
+using WpsGoWifi.Translate;
+using Xunit;
+
+namespace Tests.WpsGoWifi.Dictionary
+{
+    public class DictionaryLanguagesTests
+    {
+        // DictionaryWindow lists TargetDictLangs by name and picks the saved target, or its default
+        // (es for an English UI, zh-CN / zh-TW for Chinese), by LanguageCode.
+        [Fact]
+        public void TargetListHoldsTheWindowsDefaultTargetsOnceEachWithNames()
+        {
+            Languages.InitLanguages();
+            var codes = Languages.TargetDictLangs.Select(l => l.LanguageCode).ToList();
+
+            Assert.Contains("es", codes);
+            Assert.Contains("zh-CN", codes);
+            Assert.Contains("zh-TW", codes);
+            Assert.Equal(codes.Count, codes.Distinct().Count());
+            Assert.All(Languages.TargetDictLangs, l => Assert.False(string.IsNullOrEmpty(l.ToString())));
+        }
+
+        // The result page turns right-to-left by the target language; no target yet means left-to-right.
+        [Theory]
+        [InlineData("ar", true)]
+        [InlineData("zh-TW", false)]
+        [InlineData(null, false)]
+        public void IsRTLOnlyForRightToLeftTargets(string langCode, bool rtl)
+        {
+            Assert.Equal(rtl, Languages.IsRTL(langCode));
+        }
+    }
+}
