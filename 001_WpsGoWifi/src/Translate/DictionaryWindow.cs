@@ -135,6 +135,7 @@ namespace WpsGoWifi.Translate
             if (Settings.Default.RecoverDictFromTTS)
             {
                 Settings.Default.RecoverDictFromTTS = false;
+                Settings.Default.Save();
                 Logger.WriteLog(LOG_MODULE, LOG_LEVEL.LL_NORMAL_LOG, "Recovering TTS dictionary...");
 
                 string text = null;
@@ -927,8 +928,8 @@ var waittimer = setInterval(function() {
                     lastLangCode = "es";
             }
 
-            // If no item matches, the first item in the list is selected, and the setting is left
-            // unchanged.
+            // If no item matches, the first item in the list is selected; the setting is not set
+            // here, but the selection handler then stores the first item's code if the index changes.
             int i = 0;
 
             for (int k = 0; k < cbTargetLang.Items.Count; k++)
@@ -975,6 +976,7 @@ var waittimer = setInterval(function() {
             if (targetLanguage != null)
             {
                 Settings.Default.LastDictionaryLang = targetLangCode = targetLanguage.LanguageCode;
+                Settings.Default.Save();
 
                 if (browserReady && !string.IsNullOrEmpty(tbText.Text))
                 {
