@@ -111,12 +111,12 @@ namespace LogAnalyzer
 
         private void BtnExportZip_OnClick(object sender, RoutedEventArgs e)
         {
-            // Stored in UTC. The importer converts it to local time for display.
-            exportModel.ExportTime = DateTime.UtcNow;
-
-            string zipName = $@"WCC {exportModel.ProjectName}.zip";
             try
             {
+                // Stored in UTC. The importer converts it to local time for display.
+                exportModel.ExportTime = DateTime.UtcNow;
+
+                string zipName = $@"WCC {exportModel.ProjectName}.zip";
                 SaveFileDialog sfd = new()
                 {
                     InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal),
@@ -134,6 +134,8 @@ namespace LogAnalyzer
                     Cursor = Cursors.Wait;
                     // With includeBaseDirectory false, the files sit at the zip root, which is
                     // where the importer looks for export.json and default.wrp.
+                    // The dialog has already asked before overwriting an existing zip.
+                    File.Delete(sfd.FileName);
                     ZipFile.CreateFromDirectory(exportModel.ProjectPath, sfd.FileName, CompressionLevel.Fastest, false);
                     if (File.Exists(sfd.FileName))
                         MessageBox.Show(this, $"{Properties.Resources.MlgShowResualt_Text}\n{sfd.FileName}");
@@ -165,6 +167,7 @@ namespace LogAnalyzer
 
             if (sfd.ShowDialog() == true)
             {
+                btnImport.IsEnabled = false;
                 string tempPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), $@"Temp");
                 tempExtractDir = System.IO.Path.Combine(tempPath, "WCC_Import");
 
