@@ -210,7 +210,7 @@ namespace WpsGoWifi
                 // choice with /T 1 /D Y waits about one second, giving this process time to exit.
                 // The empty "" after START is the window title, so the quoted path is not taken as
                 // the title.
-                Info.Arguments = "/C choice /C Y /N /D Y /T 1 & START \"\" \"" + Assembly.GetEntryAssembly()?.Location + "\"";
+                Info.Arguments = "/C choice /C Y /N /D Y /T 1 & START \"\" \"" + Environment.ProcessPath + "\"";
                 Info.WindowStyle = ProcessWindowStyle.Hidden;
                 Info.CreateNoWindow = true;
                 Info.FileName = "cmd.exe";
@@ -292,7 +292,7 @@ namespace WpsGoWifi
                     try {
                         MessageBox.Show(WpsGoWifi.Properties.Resources.MsgTrialExpired, WpsGoWifi.Properties.Resources.TitleMessage,
                             MessageBoxButton.OK, MessageBoxImage.Information);
-                        Process.Start("https://shop.example/products/ai-voicewriter");
+                        Process.Start(new ProcessStartInfo("https://shop.example/products/ai-voicewriter") { UseShellExecute = true });
                         return false;
                     } catch { /* ignore purchase page errors */ }
                 }
@@ -322,7 +322,7 @@ namespace WpsGoWifi
                 try {
                     MessageBox.Show(WpsGoWifi.Properties.Resources.MsgTrialExpiringSoon, WpsGoWifi.Properties.Resources.TitleMessage,
                         MessageBoxButton.OK, MessageBoxImage.Information);
-                    Process.Start("https://shop.example/products/ai-voicewriter");
+                    Process.Start(new ProcessStartInfo("https://shop.example/products/ai-voicewriter") { UseShellExecute = true });
                 } catch { }
                 return false;
             }
@@ -365,7 +365,7 @@ namespace WpsGoWifi
                     Logger.WriteLog("Startup", LOG_LEVEL.LL_TRACE_LOG, "Trial expiring within 10 days, opening purchase page.");
                     MessageBox.Show(WpsGoWifi.Properties.Resources.MsgTrialExpiringSoon, WpsGoWifi.Properties.Resources.TitleMessage,
                         MessageBoxButton.OK, MessageBoxImage.Information);
-                    Process.Start("https://shop.example/products/ai-voicewriter");
+                    Process.Start(new ProcessStartInfo("https://shop.example/products/ai-voicewriter") { UseShellExecute = true });
                 }
             } catch (Exception ex) {
                 Logger.WriteLog("Startup", LOG_LEVEL.LL_SERIOUS_ERROR, "CheckAndHandleTrialReminder error: " + ex);

@@ -189,7 +189,7 @@ namespace WpsGoWifi.Tools
 
                 strMail += string.Join("&", vClause1);
 
-                System.Diagnostics.Process.Start(strMail);
+                System.Diagnostics.Process.Start(new ProcessStartInfo(strMail) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -31,13 +31,14 @@ namespace WpsGoWifi.Tools
         public static readonly string RecoveryDirectory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vendorsoft\Ai VoiceWriter\Recovery\";
         public static readonly string Webview2Tutorial = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vendorsoft\Ai VoiceWriter\WV2Tutorial\";
         public static readonly string Webview2TChat = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vendorsoft\Ai VoiceWriter\WV2TChat\";
+        public static readonly string Webview2Directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vendorsoft\Ai VoiceWriter\WV2Dictionary\";
         public static int VIATALK2_PROTOCOL_OVERRIDE =3;
 
         /// <summary>
         /// Shell execution opens the URL with its registered handler. Failures are logged and
         /// shown, never thrown. The message box is owned by parent when one is given.
         /// </summary>
-        public static void GoURL(string url, Window parent)
+        public static void GoURL(string url, Window parent = null)
         {
             var psi = new ProcessStartInfo
             {
