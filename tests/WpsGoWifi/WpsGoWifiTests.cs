@@ -1,0 +1,146 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using WpsGoWifi;
+using WpsGoWifi.Tools;
+using WpsGoWifi.Translate;
+using Xunit;
+using Res = WpsGoWifi.Properties.Resources;
+
+namespace Tests.WpsGoWifi
+{
+    public class WpsGoWifiTests
+    {
+        private static string TodayLog(string name, string ext = ".log") =>
+            Path.Combine(Logger.GetLogPath(), name + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ext);
+
+        [Fact]
+        public void Logger_WritesUpToDefaultLevel_IntoOneFilePerNameAndDay()
+        {
+            // No registry here: the level falls back to 2.
+            Assert.Equal(LOG_LEVEL.LL_SUB_FUNC, Logger.GetLogLevel());
+            Logger.WriteLog("LevelTest", LOG_LEVEL.LL_SUB_FUNC, "kept-line");
+            Logger.WriteLog("LevelTest", LOG_LEVEL.LL_NORMAL_LOG, "dropped-line");
+            Logger.WriteLog("LevelTest.txt", LOG_LEVEL.LL_SERIOUS_ERROR, "own-extension");
+
+            string text = File.ReadAllText(TodayLog("LevelTest"));
+            Assert.Contains("kept-line", text);
+            Assert.DoesNotContain("dropped-line", text);
+            Assert.Contains("own-extension", File.ReadAllText(TodayLog("LevelTest", ".txt")));
+        }
+
+        [Fact]
+        public void Packet_UsbBodyLeavesNullsOut_HeartbeatHasNoBody()
+        {
+            Packet p = Packet.CreateDirectionPacket(null, "pen1", true);
+            p.ToUsbPacket();
+            string content = ((UsbBody)p.body).content;
+            Assert.Equal("{\"msgType\":4,\"toUid\":\"pen1\",\"text\":{\"direction\":true,\"timeType\":0}}", content);
+
+            Packet heartbeat = Packet.CreateHeartbeatPacket();
+            Assert.Equal(Command.Heatbeat, heartbeat.cmd);
+            Assert.Null(heartbeat.body);
+        }
+
+        [Fact]
+        public void Utility_HashSpacingAndQrUrl()
+        {
+            Assert.Null(Utility.GetHashString(" "));
+            Assert.Equal("900150983CD24FB0D6963F7D28E17F72", Utility.GetHashString("abc"));
+
+            Assert.Equal("hello ", Utility.AppendLatinWhitespace("hello"));
+            Assert.Equal("end. ", Utility.AppendLatinWhitespace("end."));
+            Assert.Equal(".", Utility.AppendLatinWhitespace("."));
+            Assert.Equal("你好", Utility.AppendLatinWhitespace("你好"));
+
+            GlobalEvent.UsbSerial = "9912345678";
+            Assert.Equal("aivw://?device_id=9912345678&ver=3&platform=Win", Utility.GenerateQrcodeUrl());
+        }
+
+        [Fact]
+        public void AdbDevice_ParsesThePenAndDropsItsRegion()
+        {
+            Assert.Null(AdbDevice.Parse("List of devices attached"));
+            Assert.Null(AdbDevice.Parse("* daemon started successfully"));
+
+            AdbDevice pen = AdbDevice.Parse("366361234567890123\tdevice product:p model:MSE100 device:d usb:1-1");
+            Assert.Equal(AdbState.device, pen.State);
+            Assert.Equal("MSE100", pen.Model);
+            Assert.True(pen.IsWpsUsb());
+            Assert.Equal("1234567890123", pen.GetPenIdWithoutRegion());
+
+            // An unknown state word is not "device", so no model is read.
+            AdbDevice offline = AdbDevice.Parse("366361234567890123 offline model:MSE100");
+            Assert.NotEqual(AdbState.device, offline.State);
+            Assert.False(offline.IsWpsUsb());
+            Assert.False(AdbDevice.Parse("123456789012345 device model:MSE100").IsWpsUsb());
+        }
+
+        [Fact]
+        public async Task Activation_FormIsCheckedLocally_LicenceServerRefuses()
+        {
+            var local = new LocalActivationValidator();
+            Assert.Equal(Res.ActivationErrEmpty, (await local.ValidateAsync("")).ErrorMessage);
+            Assert.Equal(Res.ActivationErrInvalidCode, (await local.ValidateAsync("abcd1234abcd1234")).ErrorMessage);
+            Assert.True((await local.ValidateAsync("ABCD1234ABCD1234")).IsValid);
+
+            ActivationResult server = await new PpAivwRegActivationValidator().ValidateAsync("ABCD1234ABCD1234");
+            Assert.False(server.IsValid);
+            Assert.Equal(Res.ActivationErrInvalidCode, server.ErrorMessage);
+
+            Assert.Equal(Res.ActivationErrCodeExpired, PpAivwRegActivationValidator.MapErrorMessage(PPAIVWReg.Reg.ActiveRtn.ActiveRtn_LICENSE_EXPIRED));
+            Assert.Equal(Res.ActivationErrCodeUsed, PpAivwRegActivationValidator.MapErrorMessage(PPAIVWReg.Reg.ActiveRtn.ActiveRtn_LICENSE_ACTIVED));
+            Assert.Equal(Res.ActivationErrNetwork, PpAivwRegActivationValidator.MapErrorMessage((PPAIVWReg.Reg.ActiveRtn)(-1)));
+        }
+
+        [Fact]
+        public void UpdateCheck_DownloadedUpdate_ReachesCallbackInUiLanguageOrEnglish()
+        {
+            Assert.Equal(("v1.2.3", "German note"), RunUpdate("de-DE", "1033=English note", "1031=German note"));
+            Assert.Equal(("v1.2.3", "English note"), RunUpdate("fr-FR", "1031=German note", "1033=English note"));
+        }
+
+        private static (string, string) RunUpdate(string uiCulture, params string[] messages)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "upd-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "PPUpdate"));
+            File.WriteAllText(Path.Combine(dir, "PPUpdate", "Setup.exe"), "");
+            File.WriteAllLines(Path.Combine(dir, "PPUpdate", "update.ini"),
+                new[] { "[Update]", "Version=123", "File=Setup.exe", "[Message]" }.Concat(messages));
+
+            CultureInfo.CurrentUICulture = new CultureInfo(uiCulture);
+            (string, string) result = default;
+            using var done = new ManualResetEventSlim();
+            new SollanoUpdate().RunUpdate(AppContext.BaseDirectory, dir, (note, setup, version) =>
+            {
+                Assert.Equal(Path.Combine(dir, "PPUpdate", "Setup.exe"), setup);
+                result = (version, note);
+                done.Set();
+            });
+            Assert.True(done.Wait(5000));
+            return result;
+        }
+
+        [Fact]
+        public void Languages_NamesBothCodeForms_RtlAndPenOcrIds()
+        {
+            Languages.InitLanguages();
+            Assert.Contains(Languages.TargetDictLangs, l => l.LanguageCode == "zh-TW");
+            Assert.Equal("Chinese (Traditional)", Languages.LanguageCodeToString("zh-TW"));
+            Assert.Equal("Chinese (Traditional)", Languages.LanguageCodeToString("zh_tw"));
+            Assert.Equal("xx", Languages.LanguageCodeToString("xx"));
+
+            Assert.True(Languages.IsRTL("ar"));
+            Assert.True(Languages.IsRTL("he"));
+            Assert.False(Languages.IsRTL("en"));
+
+            Assert.Equal(("en", ""), Languages.OcrIdToLanguageCodeWpsGo("1", false));
+            Assert.Equal(("zh-TW", "TW"), Languages.OcrIdToLanguageCodeWpsGo("20", false));
+            Assert.Equal(("zh_tw", "TW"), Languages.OcrIdToLanguageCodeWpsGo("20", true));
+            Assert.Equal((null, null), Languages.OcrIdToLanguageCodeWpsGo("0", false));
+        }
+    }
+}
