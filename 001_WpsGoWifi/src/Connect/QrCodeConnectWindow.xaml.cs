@@ -73,7 +73,7 @@ namespace WpsGoWifi.Connect
             // Nothing can be paired without a pen serial, so the window closes reporting failure.
             if (string.IsNullOrEmpty(GlobalEvent.UsbSerial))
             {
-                MessageBox.Show(this, Resources.MsgSerialNotFound, Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, Properties.Resources.MsgSerialNotFound, Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
                 Success = false;
                 Close();
                 return;
@@ -81,12 +81,12 @@ namespace WpsGoWifi.Connect
 
             if (!Win32.IsConnectedToInternet())
             {
-                MessageBox.Show(this, Resources.MsgCheckInternetOnConnect, Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, Properties.Resources.MsgCheckInternetOnConnect, Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
                 Close();
                 return;
             }
 
-            lableSerial.Content = Resources.ConnectVoiceId + GlobalEvent.UsbSerial;
+            lableSerial.Content = Properties.Resources.ConnectVoiceId + GlobalEvent.UsbSerial;
 
             WpsGoClient.ServerConnected += WpsGoClient_ServerConnected;
             WpsGoClient.Paired += WpsGoClient_Paired;
@@ -97,7 +97,7 @@ namespace WpsGoWifi.Connect
             // An existing Uid is reused here, but ConnectTask replaces it on every new socket
             // connection.
             if (string.IsNullOrEmpty(WpsGoClient.Uid))
-                WpsGoClient.Uid = Uid.GenerateUid();
+                WpsGoClient.Uid = Tools.Uid.GenerateUid();
             WpsGoClient.PenId = GlobalEvent.UsbSerial;
 
             qrControl.GenerateQrCode();
@@ -149,7 +149,7 @@ namespace WpsGoWifi.Connect
         {
             if (!Win32.IsConnectedToInternet())
             {
-                EnableConnectOnUi(Resources.MsgCheckInternetOnConnect);
+                EnableConnectOnUi(Properties.Resources.MsgCheckInternetOnConnect);
                 return;
             }
 
@@ -232,7 +232,7 @@ namespace WpsGoWifi.Connect
             }
             else if (WpsGoClient.Connect(CONNECT_TIMEOUT_SECONDS))
             {
-                WpsGoClient.Uid = Uid.GenerateUid();
+                WpsGoClient.Uid = Tools.Uid.GenerateUid();
                 WriteLog(LOG_LEVEL.LL_TRACE_LOG, $"ConnectTask() connect success, requesting register with uid: {WpsGoClient.Uid}");
 
                 // Cleared back to None when WaitConnect fails or a disconnect is handled.
@@ -277,7 +277,7 @@ namespace WpsGoWifi.Connect
             WriteLog(LOG_LEVEL.LL_TRACE_LOG, "Server connected, requesting pair.");
             if (!await WpsGoClient.RequestPair())
             {
-                EnableConnectOnUi(Resources.MsgDisconnected);
+                EnableConnectOnUi(Properties.Resources.MsgDisconnected);
             }
         }
 
@@ -288,7 +288,7 @@ namespace WpsGoWifi.Connect
             WriteLog(LOG_LEVEL.LL_TRACE_LOG, "Paired, requesting find.");
             if (!await WpsGoClient.RequestFind())
             {
-                EnableConnectOnUi(Resources.MsgDisconnected);
+                EnableConnectOnUi(Properties.Resources.MsgDisconnected);
             }
         }
 
@@ -337,7 +337,7 @@ namespace WpsGoWifi.Connect
                     }
                     else
                     {
-                        EnableConnectOnUi(Resources.MsgDisconnected);
+                        EnableConnectOnUi(Properties.Resources.MsgDisconnected);
                     }
                 }
             }
@@ -402,7 +402,7 @@ namespace WpsGoWifi.Connect
             isPaired = false;
             timeoutTimer.Stop();
 
-            string msg = Resources.MsgDisconnected;
+            string msg = Properties.Resources.MsgDisconnected;
             // Calls made with EventArgs.Empty, such as the one from the Found retry, skip the
             // message box.
             if (e != EventArgs.Empty)
@@ -423,7 +423,7 @@ namespace WpsGoWifi.Connect
 
         private void WpsGoClient_ServerDisconnected(object sender, MessageArgs e)
         {
-            string msg = Resources.MsgDisconnected;
+            string msg = Properties.Resources.MsgDisconnected;
             EnableConnectOnUi(msg);
 
             GlobalEvent.CurrentConnectType = ConnectType.None;
@@ -509,7 +509,7 @@ namespace WpsGoWifi.Connect
                 isRegistered = false;
                 isPaired = false;
 
-                MessageBox.Show(this, Resources.MsgConnectTimeout, Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, Properties.Resources.MsgConnectTimeout, Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
 
                 BackToFirstPage();
             }
@@ -547,7 +547,7 @@ namespace WpsGoWifi.Connect
 
                 if (!string.IsNullOrEmpty(errorMessage))
                 {
-                    MessageBox.Show(this, errorMessage, Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(this, errorMessage, Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
 
                     if(qrControl.Visibility == Visibility.Visible)
                     {
@@ -575,7 +575,7 @@ namespace WpsGoWifi.Connect
         {
             this.Dispatcher.Invoke(() =>
             {
-                MessageBoxResult mbResult = MessageBox.Show(Resources.MsgPcNeedUpdate, Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxResult mbResult = MessageBox.Show(Properties.Resources.MsgPcNeedUpdate, Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
                 string urlDownload = "https://dw.vendor.example/public/Download/AIVoiceWriter/AiVoiceWriterSetup.exe";
                 Utility.GoURL(urlDownload);
                 this.Close();
