@@ -3,7 +3,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Interop;
+using WpsGoWifi.Connect;
 using WpsGoWifi.Tools;
+using WpsGoWifi.Win;
 
 namespace WpsGoWifi
 {
@@ -39,9 +41,10 @@ namespace WpsGoWifi
             hSource = PresentationSource.FromVisual(this) as HwndSource;
             hSource?.AddHook(WndProc);
 
-            // Opening of the connect window (when openConnect) goes here.
-
             update.RunUpdate(AppDomain.CurrentDomain.BaseDirectory, UpdateDirectory, Update_OnReady);
+
+            if (openConnect)
+                OpenConnectWindow();
         }
 
         /// <summary>
@@ -69,6 +72,21 @@ namespace WpsGoWifi
             return IntPtr.Zero;
         }
 
+        /// <summary>
+        /// On success the window has saved the pen's scan language in Settings.LastScanLang.
+        /// </summary>
+        private void OpenConnectWindow()
+        {
+            var connectWindow = new QrCodeConnectWindow { Owner = this };
+            connectWindow.ShowDialog();
+            Logger.WriteLog("Startup", LOG_LEVEL.LL_NORMAL_LOG, "Connect window closed, Success=" + connectWindow.Success);
+        }
+
+        private void BtnConnect_OnClick(object sender, RoutedEventArgs e)
+        {
+            OpenConnectWindow();
+        }
+
         private void BtnAiAssistant_OnClick(object sender, RoutedEventArgs e)
         {
             Utility.LaunchAiAssistant();
@@ -84,7 +102,7 @@ namespace WpsGoWifi
         private void MainWindow_OnClosing(object sender, CancelEventArgs e)
         {
             update.Abort();
-            // Closing of the pen connection goes here.
+            WpsGoClient.Close(true);
             Properties.Settings.Default.Save();
             hSource?.RemoveHook(WndProc);
             GlobalEvent.RaiseCloseApp();
