@@ -19,7 +19,7 @@ namespace Bluegrams.Application
     {
         public static string SettingsFileName { get; set; } = "portable.config";
 
-        private static string FilePath => Path.Combine(SettingsDirectory, SettingsFileName);
+        private static string FilePath => Path.Combine(SettingsDirectory ?? AppDomain.CurrentDomain.BaseDirectory, SettingsFileName);
 
         public override string ApplicationName { get; set; } = "";
 
@@ -70,7 +70,7 @@ namespace Bluegrams.Application
                 else
                     saved.Remove(value.Name);
             }
-            Directory.CreateDirectory(SettingsDirectory);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             new XElement("settings", saved.Select(p => new XElement("setting", new XAttribute("name", p.Key), p.Value)))
                 .Save(FilePath);
         }

@@ -61,6 +61,25 @@ namespace Tests.WpsGoWifi
         }
 
         [Fact]
+        public void AiAssistant_StartsWithLanguageAndSerial()
+        {
+            string exe = Path.Combine(AppContext.BaseDirectory, "AI_Assistant", "AIAssistant.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe));
+            File.Delete(exe + ".args");
+            File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" > \"$0.args.tmp\" && mv \"$0.args.tmp\" \"$0.args\"\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+            CultureInfo.CurrentUICulture = new CultureInfo("ja-JP");
+            GlobalEvent.UsbSerial = "9912345678";
+            Assert.True(Utility.LaunchAiAssistant());
+
+            for (int i = 0; i < 50 && !File.Exists(exe + ".args"); i++)
+                Thread.Sleep(100);
+            Assert.Equal("-lang_ja -mutex_AiVoiceWriter -pid_AiVoiceWriter -caption_" + Res.TitleMessage + " -connid_9912345678",
+                File.ReadAllText(exe + ".args").Trim());
+        }
+
+        [Fact]
         public void AdbDevice_ParsesThePenAndDropsItsRegion()
         {
             Assert.Null(AdbDevice.Parse("List of devices attached"));

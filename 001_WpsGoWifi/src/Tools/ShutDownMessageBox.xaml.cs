@@ -15,6 +15,7 @@ namespace WpsGoWifi.Tools
             // With WindowStyle None there is no title bar, so the caption text is the drag handle.
             InitializeComponent();
 
+            tbCaption.Text = Properties.Resources.TitleMessage;
             tbCaption.MouseDown += Window_MouseDown;
 
             imgInstructionIcon.Source = IconUtilities.GetIcon(MessageBoxImage.Asterisk);

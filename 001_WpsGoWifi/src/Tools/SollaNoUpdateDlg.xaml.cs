@@ -23,6 +23,8 @@ namespace WpsGoWifi.Tools
 
         private void SollaNoUpdateDlg_OnLoaded(object sender, RoutedEventArgs e)
         {
+            image1.Source = IconUtilities.GetIcon(MessageBoxImage.Information);
+            image3.Source = IconUtilities.GetIcon(MessageBoxImage.Exclamation);
         }
 
         private void GlobalEvent_OnCloseApp(object sender, EventArgs e)
