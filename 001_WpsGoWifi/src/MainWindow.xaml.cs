@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Interop;
 using WpsGoWifi.Connect;
 using WpsGoWifi.Tools;
+using WpsGoWifi.Translate;
 using WpsGoWifi.Win;
 
 namespace WpsGoWifi
@@ -26,6 +27,7 @@ namespace WpsGoWifi
         private readonly SollanoUpdate update = new SollanoUpdate();
         private uint leaveMiniMsg;
         private HwndSource hSource;
+        private DictionaryWindow dictionaryWindow;
 
         public MainWindow(bool openConnect)
         {
@@ -85,6 +87,26 @@ namespace WpsGoWifi
         private void BtnConnect_OnClick(object sender, RoutedEventArgs e)
         {
             OpenConnectWindow();
+        }
+
+        /// <summary>
+        /// One dictionary at a time, looking words up from the pen's scan language; clicking again
+        /// brings it back with the current scan language.
+        /// </summary>
+        private void BtnDictionary_OnClick(object sender, RoutedEventArgs e)
+        {
+            string scanLang = Properties.Settings.Default.LastScanLang;
+            if (dictionaryWindow == null)
+            {
+                dictionaryWindow = new DictionaryWindow(null, scanLang, null);
+                dictionaryWindow.Closed += (s, a) => dictionaryWindow = null;
+                dictionaryWindow.Show();
+            }
+            else
+            {
+                dictionaryWindow.SetSourceLanguage(scanLang);
+                dictionaryWindow.Activate();
+            }
         }
 
         private void BtnAiAssistant_OnClick(object sender, RoutedEventArgs e)

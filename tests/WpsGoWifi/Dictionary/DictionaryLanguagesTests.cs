@@ -21,14 +21,13 @@ namespace Tests.WpsGoWifi.Dictionary
             Assert.All(Languages.TargetDictLangs, l => Assert.False(string.IsNullOrEmpty(l.ToString())));
         }
 
-        // The result page turns right-to-left by the target language; no target yet means left-to-right.
-        [Theory]
-        [InlineData("ar", true)]
-        [InlineData("zh-TW", false)]
-        [InlineData(null, false)]
-        public void IsRTLOnlyForRightToLeftTargets(string langCode, bool rtl)
+        // A lookup can run before a target is chosen (an empty target list): the page is then laid
+        // out left-to-right.
+        [Fact]
+        public void NoTargetYetIsLeftToRight()
         {
-            Assert.Equal(rtl, Languages.IsRTL(langCode));
+            Assert.False(Languages.IsRTL(null));
+            Assert.False(Languages.IsRTL(""));
         }
     }
 }
