@@ -1,5 +1,4 @@
 using System;
-using WpsGoWifi;
 using WpsGoWifi.Translate;
 
 namespace TranslationChat
