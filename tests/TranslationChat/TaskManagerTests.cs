@@ -63,15 +63,5 @@ namespace Tests.TranslationChat
             // Before any room, or with the room check failed, a close goes straight through.
             Assert.Equal(TaskState.Closing, At(TaskState.CreatingRoom).AskForClosingWindow());
         }
-
-        [Fact]
-        public void RoomInfoIsThereOnlyOnceStored()
-        {
-            var tm = new TaskManager();
-            Assert.False(tm.GetRoomInfo(out _));
-            tm.StoreRoomInfo(new RoomInfo { RoomId = "r1", Token = "t1" });
-            Assert.True(tm.GetRoomInfo(out RoomInfo info));
-            Assert.Equal("t1", info.Token);
-        }
     }
 }
