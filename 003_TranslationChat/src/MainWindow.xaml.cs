@@ -751,6 +751,14 @@ namespace TranslationChat
             bcmAddLang.IsOpen = false;
         }
 
+        /// <summary>
+        /// The remove button of a guest language in lbMultiLang; the host language has none.
+        /// </summary>
+        private void btnDeleteMultiLang_Click(object sender, RoutedEventArgs e)
+        {
+            ((sender as FrameworkElement)?.DataContext as MultiLangSelectorItemModel)?.Delete();
+        }
+
         private void cbHostLang_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ComboBox cb = sender as ComboBox;
