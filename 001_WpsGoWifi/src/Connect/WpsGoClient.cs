@@ -48,11 +48,6 @@ namespace WpsGoWifi.Win
         private static ClientWebSocket socket;
         private static Timer heartbeatTimer;
 
-        /// <summary>
-        /// When set, used instead of both endpoints (e.g. a relay on this machine).
-        /// </summary>
-        public static string ServerAddress { get; set; }
-
         public static event EventHandler ServerConnected;
         public static event EventHandler Paired;
         public static event EventHandler<FindResult> Found;
@@ -74,7 +69,10 @@ namespace WpsGoWifi.Win
         {
             Close(true);
 
-            string address = ServerAddress ?? (GlobalEvent.IsTestWebSocket ? TEST_ENDPOINT : PRODUNTION_ENDPOINT);
+            // The RelayAddress setting, when set, is used instead of both endpoints (e.g. a relay
+            // on this machine).
+            string address = string.IsNullOrEmpty(Properties.Settings.Default.RelayAddress)
+                ? (GlobalEvent.IsTestWebSocket ? TEST_ENDPOINT : PRODUNTION_ENDPOINT) : Properties.Settings.Default.RelayAddress;
             var ws = new ClientWebSocket();
             try
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Relay;
+using WpsGoWifi.Properties;
 using WpsGoWifi.Win;
 using Xunit;
 
@@ -38,7 +39,7 @@ namespace Tests.WpsGoWifi.Connect
             WpsGoClient.PenDisconnected -= OnPenDisconnected;
             WpsGoClient.ServerDisconnected -= OnServerDisconnected;
             WpsGoClient.Close(true);
-            WpsGoClient.ServerAddress = null;
+            Settings.Default.RelayAddress = null;
             relay?.Dispose();
         }
 
@@ -109,7 +110,7 @@ namespace Tests.WpsGoWifi.Connect
         private void ConnectToRelay(string version)
         {
             relay = new RelayServer(version);
-            WpsGoClient.ServerAddress = relay.Address;
+            Settings.Default.RelayAddress = relay.Address;
             WpsGoClient.Uid = "127.0.0.1:123456";
             WpsGoClient.PenId = PEN_ID;
             Assert.True(WpsGoClient.Connect(3));
