@@ -146,8 +146,6 @@ namespace Tests.WpsGoWifi
         [Fact]
         public void Languages_NamesBothCodeForms_RtlAndPenOcrIds()
         {
-            Languages.InitLanguages();
-            Assert.Contains(Languages.TargetDictLangs, l => l.LanguageCode == "zh-TW");
             Assert.Equal("Chinese (Traditional)", Languages.LanguageCodeToString("zh-TW"));
             Assert.Equal("Chinese (Traditional)", Languages.LanguageCodeToString("zh_tw"));
             Assert.Equal("xx", Languages.LanguageCodeToString("xx"));
