@@ -80,6 +80,30 @@ namespace Tests.WpsGoWifi
         }
 
         [Fact]
+        public void SupportMail_OpensMailtoWithSystemInfoAndLastLogLines()
+        {
+            // The shell opens a mailto link through xdg-open here: a script stands in for it.
+            string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            string opener = Path.Combine(bin, "xdg-open");
+            File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" > \"$0.tmp\" && mv \"$0.tmp\" \"$0.url\"\n");
+            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Logger.WriteLog("QrCodeConnect", LOG_LEVEL.LL_SERIOUS_ERROR, "qr-line");
+
+            Assert.Equal(string.Empty, MailToUtility.SendSupportMail(true));
+
+            for (int i = 0; i < 50 && !File.Exists(opener + ".url"); i++)
+                Thread.Sleep(100);
+            string url = File.ReadAllText(opener + ".url").Trim();
+            Assert.StartsWith("mailto:support@vendor.example?subject=" + Uri.EscapeDataString(Res.TitleMessage), url);
+            string body = Uri.UnescapeDataString(url.Substring(url.IndexOf("&body=") + 6));
+            Assert.Contains("Version: " + SystemInfo.GetVersionInfo(), body);
+            Assert.Contains("QR Connection:", body);
+            Assert.Contains("qr-line", body);
+        }
+
+        [Fact]
         public void AdbDevice_ParsesThePenAndDropsItsRegion()
         {
             Assert.Null(AdbDevice.Parse("List of devices attached"));
