@@ -27,7 +27,10 @@ namespace TranslationChat
         private readonly HttpClient client = new HttpClient();
         public TChatApi(bool isTest)
         {
-            ENDPOINT = isTest ? TEST_ENDPOINT : PRODUNTION_ENDPOINT;
+            // The ServiceAddress setting, when set, is used instead of both endpoints (e.g. a room
+            // service on this machine).
+            ENDPOINT = string.IsNullOrEmpty(Properties.Settings.Default.ServiceAddress)
+                ? (isTest ? TEST_ENDPOINT : PRODUNTION_ENDPOINT) : Properties.Settings.Default.ServiceAddress;
         }
 
         public async Task<TChatInfoResponse> CreateTChat(TChatRequest param, string token)

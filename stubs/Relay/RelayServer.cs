@@ -20,15 +20,19 @@ namespace Relay
 {
     public sealed class RelayServer : IDisposable
     {
-        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener listener;
         private readonly string version;
         private readonly ConcurrentDictionary<string, Connection> clients = new ConcurrentDictionary<string, Connection>();
         private readonly ConcurrentDictionary<string, string> binds = new ConcurrentDictionary<string, string>();
         private readonly ConcurrentDictionary<Connection, bool> connections = new ConcurrentDictionary<Connection, bool>();
 
-        public RelayServer(string version = "1.0")
+        /// <summary>
+        /// Listens on loopback at the port given, or at a free one for port 0.
+        /// </summary>
+        public RelayServer(string version = "1.0", int port = 0)
         {
             this.version = version;
+            listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             _ = AcceptLoop();
         }
