@@ -70,7 +70,7 @@ namespace WpsGoWifi
         {
             WriteLog(LOG_LEVEL.LL_TRACE_LOG, "adb " + command);
             try {
-                var pro = new Process();
+                using var pro = new Process();
 
                 pro.StartInfo.FileName = ADB_EXE;
                 pro.StartInfo.RedirectStandardOutput = true;
@@ -82,9 +82,9 @@ namespace WpsGoWifi
 
                 pro.Start();
 
-                // Only standard output is read; standard error is redirected but never read, so
-                // error text is not returned.
-                string outStream = pro.StandardOutput.ReadToEnd();
+                // Standard error follows standard output, so an error that adb prints only there
+                // (such as a failed forward) is returned too.
+                string outStream = pro.StandardOutput.ReadToEnd() + Environment.NewLine + pro.StandardError.ReadToEnd();
                 pro.WaitForExit();
                 WriteLog(LOG_LEVEL.LL_TRACE_LOG, outStream);
                 // Splitting drops empty entries, so an adb run with no output yields an empty

@@ -32,6 +32,8 @@ namespace WpsGoWifi
             }catch(Exception ex) {
                 Console.WriteLine(ex);
                 Logger.WriteLog("Startup", LOG_LEVEL.LL_SERIOUS_ERROR, "Unhandled app error:\n" + ex);
+                // Without a main window nothing would end the app (explicit shutdown mode).
+                Shutdown(-1);
             }
         }
 
@@ -237,7 +239,8 @@ namespace WpsGoWifi
             string message = (e.ExceptionObject as Exception)?.ToString() ?? e.ExceptionObject.ToString();
             System.Windows.MessageBox.Show(message, WpsGoWifi.Properties.Resources.TitleMessage, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
             
-            mutex.ReleaseMutex();
+            // Only the owning (UI) thread may release the mutex.
+            Dispatcher.Invoke(mutex.ReleaseMutex);
             Logger.WriteLog("Startup", LOG_LEVEL.LL_SERIOUS_ERROR, "OtherExceptions: " + message);
         }
 

@@ -104,7 +104,7 @@ namespace Tests.WpsGoWifi
         }
 
         [Fact]
-        public void AdbDevice_ParsesThePenAndDropsItsRegion()
+        public void Adb_ParsesThePenAndDropsItsRegion_ForwardFailsOnAdbError()
         {
             Assert.Null(AdbDevice.Parse("List of devices attached"));
             Assert.Null(AdbDevice.Parse("* daemon started successfully"));
@@ -120,6 +120,16 @@ namespace Tests.WpsGoWifi
             Assert.NotEqual(AdbState.device, offline.State);
             Assert.False(offline.IsWpsUsb());
             Assert.False(AdbDevice.Parse("123456789012345 device model:MSE100").IsWpsUsb());
+
+            // adb is looked up through PATH here; a failed forward prints only to standard error.
+            string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            string adb = Path.Combine(bin, "platform-tools\\adb.exe");
+            File.WriteAllText(adb, "#!/bin/sh\ncase \"$*\" in *tcp:9990*) echo 'adb: error: cannot bind listener' >&2; exit 1;; esac\n");
+            File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Assert.True(AdbClient.ForwardPort("366361234567890123", 9991));
+            Assert.False(AdbClient.ForwardPort("366361234567890123", 9990));
         }
 
         [Fact]

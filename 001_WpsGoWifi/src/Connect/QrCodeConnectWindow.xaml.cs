@@ -383,6 +383,9 @@ namespace WpsGoWifi.Connect
                 Console.WriteLine("WpsGoClient_PenDisconnected calling ConnectTask()");
 
                 await Task.Delay(CONNECT_DELAY_MS);
+                // Closing during the wait has already kept or closed the connection.
+                if (isClosed)
+                    return;
 
                 var serverConnected = await ConnectTask();
                 if (serverConnected)

@@ -212,7 +212,7 @@ namespace WpsGoWifi.Tools
                 // The path is resolved from the application base directory, not the working
                 // directory.
                 string executablePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AI_Assistant", "AIAssistant.exe");
-                Process myProcess = new Process();
+                using Process myProcess = new Process();
                 myProcess.StartInfo.FileName = executablePath;
                 myProcess.StartInfo.Arguments = args;
                 myProcess.Start();

@@ -481,7 +481,7 @@ namespace WpsGoWifi.Translate
                 if (e.WebErrorStatus != 0 && e.WebErrorStatus != CoreWebView2WebErrorStatus.ConnectionAborted &&
                     e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
                 {
-                    ShowResult(tbText.Text, null);
+                    ShowResult(WebUtility.HtmlEncode(tbText.Text), null);
                     MessageBox.Show(FindOwner(), Properties.Resources.MsgCheckInternetOnDict,
                        Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
@@ -837,6 +837,9 @@ var waittimer = setInterval(function() {
                     // The injected script keeps polling in the page on its own, so hiding page
                     // parts may still be going on after this point.
                     await Task.WhenAny(new[] { jsDelayTask, browserTask });
+                    // The window may have been closed during the wait.
+                    if (webView2Win == null)
+                        return;
 
                     ShowResult(null, null);
 
