@@ -61,7 +61,7 @@ namespace LogAnalyzer
 
             try
             {
-                var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyPath);
+                using var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyPath);
 
                 if (subKey == null)
                 {
@@ -305,9 +305,14 @@ namespace LogAnalyzer
 
                     // Retrieve Count
                     var count = subKey.GetValue("Count")?.ToString();
+                    subKey.Close();
                 }
                 catch (Exception ex)
                 {
+                    // The local project goes back in place if the import did not take its folder,
+                    // so it stays where the registry points.
+                    if (replacedModel != null && !Directory.Exists(replacedModel.ProjectPath) && Directory.Exists(replacedModel.ProjectPath + "_backup"))
+                        Directory.Move(replacedModel.ProjectPath + "_backup", replacedModel.ProjectPath);
                     MessageBox.Show(ex.Message);
                 }
             }
