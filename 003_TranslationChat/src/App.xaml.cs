@@ -230,13 +230,14 @@ namespace TranslationChat
 
             // Show message.
             MessageBox.Show(message, WpsGoWifi.Properties.Resources.TitleTChat, MessageBoxButton.OK, MessageBoxImage.Warning);
-            mutex.ReleaseMutex();
+            // Only the owning (UI) thread may release the mutex and shut down.
+            Dispatcher.Invoke(mutex.ReleaseMutex);
 
             // Log error.
             WriteLog(WpsGoWifi.LOG_LEVEL.LOG_ERROR, message);
 
             // Exit process
-            Shutdown(-1);
+            Dispatcher.Invoke(() => Shutdown(-1));
         }
 
         // Keep roomId to registry.
@@ -277,6 +278,7 @@ namespace TranslationChat
                 if (subKey != null)
                 {
                     object val = subKey.GetValue("GuestRoomId");
+                    subKey.Close();
                     if (val != null)
                         return val.ToString();
                 }

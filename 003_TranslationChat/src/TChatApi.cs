@@ -164,7 +164,7 @@ namespace TranslationChat
         {
             if (string.IsNullOrEmpty(locale))
                 return null;
-            locale = locale.ToLower();
+            locale = locale.ToLowerInvariant();
             locale =locale.Replace('-', '_');
             return locale;
         }
