@@ -17,6 +17,18 @@ namespace Tests.WpsGoWifi
         private static string TodayLog(string name, string ext = ".log") =>
             Path.Combine(Logger.GetLogPath(), name + DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ext);
 
+        /// <summary>A shell script under the given name in a fresh folder put first on PATH.</summary>
+        private static string ScriptOnPath(string name, string script)
+        {
+            string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            string file = Path.Combine(bin, name);
+            File.WriteAllText(file, "#!/bin/sh\n" + script + "\n");
+            File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            return file;
+        }
+
         [Fact]
         public void Logger_WritesUpToDefaultLevel_IntoOneFilePerNameAndDay()
         {
@@ -83,12 +95,7 @@ namespace Tests.WpsGoWifi
         public void SupportMail_OpensMailtoWithSystemInfoAndLastLogLines()
         {
             // The shell opens a mailto link through xdg-open here: a script stands in for it.
-            string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(bin);
-            string opener = Path.Combine(bin, "xdg-open");
-            File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" > \"$0.tmp\" && mv \"$0.tmp\" \"$0.url\"\n");
-            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            string opener = ScriptOnPath("xdg-open", "echo \"$1\" > \"$0.tmp\" && mv \"$0.tmp\" \"$0.url\"");
             Logger.WriteLog("QrCodeConnect", LOG_LEVEL.LL_SERIOUS_ERROR, "qr-line");
 
             Assert.Equal(string.Empty, MailToUtility.SendSupportMail(true));
@@ -122,12 +129,7 @@ namespace Tests.WpsGoWifi
             Assert.False(AdbDevice.Parse("123456789012345 device model:MSE100").IsWpsUsb());
 
             // adb is looked up through PATH here; a failed forward prints only to standard error.
-            string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(bin);
-            string adb = Path.Combine(bin, "platform-tools\\adb.exe");
-            File.WriteAllText(adb, "#!/bin/sh\ncase \"$*\" in *tcp:9990*) echo 'adb: error: cannot bind listener' >&2; exit 1;; esac\n");
-            File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            ScriptOnPath("platform-tools\\adb.exe", "case \"$*\" in *tcp:9990*) echo 'adb: error: cannot bind listener' >&2; exit 1;; esac");
             Assert.True(AdbClient.ForwardPort("366361234567890123", 9991));
             Assert.False(AdbClient.ForwardPort("366361234567890123", 9990));
         }
