@@ -70,8 +70,8 @@ namespace WpsGoWifi
                     try {
                         using (StreamWriter fs = File.AppendText(logFullPath)) {
                             DateTime now = DateTime.Now;
-                            string stringBuilder = now.ToString("yyyy/MM/dd HH:mm:ss:fff", System.Globalization.CultureInfo.InvariantCulture);
-                            fs.WriteLine(string.Format("[{0}] ({1}) {2}", stringBuilder, level, log));
+                            string timeString = now.ToString("yyyy/MM/dd HH:mm:ss:fff", System.Globalization.CultureInfo.InvariantCulture);
+                            fs.WriteLine(string.Format("[{0}] ({1}) {2}", timeString, level, log));
                         }
                     } catch {
                     }

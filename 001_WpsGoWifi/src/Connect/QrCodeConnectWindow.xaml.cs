@@ -106,10 +106,9 @@ namespace WpsGoWifi.Connect
             // flags start out false.
             WpsGoClient.Close(true);
 
-            // Equivalent to IsActivatedThisSession || IsFirstHardwareUse || LastPenId empty. For
-            // example, with both session flags false and LastPenId set, the tutorial is skipped
-            // and connecting starts at once. Any one of the three being true shows the tutorial.
-            isFirstUseFlow = !(!GlobalEvent.IsActivatedThisSession && !GlobalEvent.IsFirstHardwareUse) || string.IsNullOrEmpty(Settings.Default.LastPenId);
+            // With both session flags false and LastPenId set, the tutorial is skipped and
+            // connecting starts at once. Any one of the three being true shows the tutorial.
+            isFirstUseFlow = GlobalEvent.IsActivatedThisSession || GlobalEvent.IsFirstHardwareUse || string.IsNullOrEmpty(Settings.Default.LastPenId);
 
             WriteLog(LOG_LEVEL.LL_TRACE_LOG, $"OnLoaded isFirstUseFlow={isFirstUseFlow}, IsActivatedThisSession={GlobalEvent.IsActivatedThisSession}, IsFirstHardwareUse={GlobalEvent.IsFirstHardwareUse}, LastPenId={Settings.Default.LastPenId}, UsbSerial={GlobalEvent.UsbSerial}");
             if(isFirstUseFlow)
@@ -258,7 +257,7 @@ namespace WpsGoWifi.Connect
                 // still goes on to pairing.
                 if (Version.TryParse(WpsGoClient.ServerVersion, out var serverVersion))
                 {
-                    if (!(serverVersion.Major == 1))
+                    if (serverVersion.Major != 1)
                     {
                         WpsGoClient.Close(true);
                         ShowUpgradeRequiredMessage();
@@ -578,7 +577,7 @@ namespace WpsGoWifi.Connect
         {
             this.Dispatcher.Invoke(() =>
             {
-                MessageBoxResult mbResult = MessageBox.Show(Properties.Resources.MsgPcNeedUpdate, Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(Properties.Resources.MsgPcNeedUpdate, Properties.Resources.TitleMessage, MessageBoxButton.OK, MessageBoxImage.Information);
                 string urlDownload = "https://dw.vendor.example/public/Download/AIVoiceWriter/AiVoiceWriterSetup.exe";
                 Utility.GoURL(urlDownload);
                 this.Close();

@@ -37,8 +37,8 @@ namespace WpsGoWifi.Tools
             if (!Settings.Default.AutoUpdate)
                 return;
 
-            int date = DateTime.Compare(DateTime.Now, Settings.Default.NextUpdateTime);
-            if (date < 0)
+            int comparison = DateTime.Compare(DateTime.Now, Settings.Default.NextUpdateTime);
+            if (comparison < 0)
                 return;
             
             WriteLog("Update...", LOG_LEVEL.LL_TRACE_LOG);

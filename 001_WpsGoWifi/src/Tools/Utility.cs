@@ -32,7 +32,7 @@ namespace WpsGoWifi.Tools
         public static readonly string Webview2Tutorial = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vendorsoft\Ai VoiceWriter\WV2Tutorial\";
         public static readonly string Webview2TChat = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vendorsoft\Ai VoiceWriter\WV2TChat\";
         public static readonly string Webview2Directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Vendorsoft\Ai VoiceWriter\WV2Dictionary\";
-        public static int VIATALK2_PROTOCOL_OVERRIDE =3;
+        public static int VIATALK2_PROTOCOL_OVERRIDE = VIATALK2_PROTOCOL_VERSION;
 
         /// <summary>
         /// Shell execution opens the URL with its registered handler. Failures are logged and

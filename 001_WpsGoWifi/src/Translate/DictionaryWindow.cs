@@ -328,7 +328,7 @@ namespace WpsGoWifi.Translate
                             $"Google dict not supported, try translate, source={sourceLangCode}, target={targetLangCode}");
 
                         string target;
-                        retCode = (int)GoogleTranslate.TranslateContext(GoogleTranslate.GetPPTranslateId(sourceLangCode),
+                        retCode = GoogleTranslate.TranslateContext(GoogleTranslate.GetPPTranslateId(sourceLangCode),
                             GoogleTranslate.GetPPTranslateId(targetLangCode), GoogleTranslate.GetUiLangId(CultureInfo.CurrentUICulture.Name.ToLower()),
                             tbText.Text, out target, out _);
 
