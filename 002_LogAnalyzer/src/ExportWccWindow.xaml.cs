@@ -157,7 +157,7 @@ namespace LogAnalyzer
         /// </summary>
         private void BtnSelectZip_OnClick(object sender, RoutedEventArgs e)
         {
-            OpenFileDialog sfd = new()
+            OpenFileDialog ofd = new()
             {
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                 Filter = "Zip files (*.zip)|*.zip",
@@ -165,7 +165,7 @@ namespace LogAnalyzer
                 CheckFileExists = true
             };
 
-            if (sfd.ShowDialog() == true)
+            if (ofd.ShowDialog() == true)
             {
                 btnImport.IsEnabled = false;
                 string tempPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), $@"Temp");
@@ -181,7 +181,7 @@ namespace LogAnalyzer
                 try
                 {
                     Cursor = Cursors.Wait;
-                    ZipFile.ExtractToDirectory(sfd.FileName, tempExtractDir);
+                    ZipFile.ExtractToDirectory(ofd.FileName, tempExtractDir);
 
                     string jsonFile = Path.Combine(tempExtractDir, "export.json");
                     string wcc_Db_Name = Path.Combine(tempExtractDir, "default.wrp");
