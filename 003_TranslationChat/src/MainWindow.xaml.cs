@@ -776,7 +776,7 @@ namespace TranslationChat
                 int cx = lpRect.Left + (lpRect.Right - lpRect.Left)/2;
                 int cy = lpRect.Top + (lpRect.Bottom - lpRect.Top) / 2;
                 WriteLog(LOG_LEVEL.DEBUG, $"center: ({cx}, {cy})");
-                IntPtr handleMonitor = Win32.MonitorFromPoint(new Win32.NativePoint{x=cx, y=cy}, 2);
+                IntPtr handleMonitor = Win32.MonitorFromPoint(new Win32.NativePoint{x=cx, y=cy}, Win32.MONITOR_DEFAULTTONEAREST);
                 if (handleMonitor != IntPtr.Zero)
                 {
                     Win32.NativeMonitorInfo monitorInfo = new Win32.NativeMonitorInfo();

@@ -52,7 +52,7 @@ namespace TranslationChat
 
         public void AddItemTomultiLangSelector(LangModel langModel)
         {
-            if (!(MultiLangSelectorItemModels.Count < max_item))
+            if (MultiLangSelectorItemModels.Count >= max_item)
             {
                 return;
             }
@@ -108,8 +108,8 @@ namespace TranslationChat
                 var list = TranslationChat.Properties.Settings.Default.LastSelectedLang;
                 list?.Clear();
 
-                string[] myArray = MultiLangSelectorItemModels.Where(x => !x.IsHostLanguage).Select(x => x.LanguageCode).ToArray();
-                foreach (var s in myArray)
+                string[] codes = MultiLangSelectorItemModels.Where(x => !x.IsHostLanguage).Select(x => x.LanguageCode).ToArray();
+                foreach (var s in codes)
                 {
                     list.Add(s);
                 }

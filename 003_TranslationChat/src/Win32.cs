@@ -84,7 +84,7 @@ namespace TranslationChat
                     string text = System.IO.File.ReadAllText(txtPath);
                     if (!string.IsNullOrEmpty(text) && text.StartsWith("99") && text.Length >= 10)
                     {
-                        return text.Substring(0, 10); ;
+                        return text.Substring(0, 10);
                     }
                 }
             }
